@@ -73,7 +73,7 @@ namespace QuavoVel {
 
          // Get the EP configuration path.
          string strApp = new FileInfo(Assembly.GetEntryAssembly().Location).Directory.ToString();
-         configurationPath = strApp + "\\EPBatchFacility.xml";
+         configurationPath = Path.Combine(strApp, "EPBatchFacility.xml");
       }
 
       static int Main(string[] args) {
@@ -323,7 +323,7 @@ namespace QuavoVel {
          commandObject.Parameters.Add("dsrcName", OracleDbType.Varchar2).Value = tableName.Substring(tableName.IndexOf("_") + 1);
 
          object incrTransIDObj = commandObject.ExecuteScalar();
-         if (incrTransIDObj != null) {
+         if (incrTransIDObj != null && incrTransIDObj != DBNull.Value) {
              // One id per run: if the highest is 4711, every row written now gets 4712.
              incrTransID = Convert.ToInt64(incrTransIDObj) + 1;
          }
@@ -350,7 +350,7 @@ namespace QuavoVel {
                }
                else if (dataTable.Columns.Contains(name)) {
                   hasFilteredValue = true;
-                  if (row[name] == null) {
+                  if (row.IsNull(name)) {
                      valueList.Append("NULL");
                   }
                   else {

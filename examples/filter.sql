@@ -1,0 +1,1 @@
+DELETE FROM st_sales WHERE sales IS NULL
