@@ -14,35 +14,34 @@ public class CopyFactDataTests {
    static readonly string Export = Path.Combine(Root, "examples/export.xml");
 
    public CopyFactDataTests() {
-      Start("psql", "-f", Path.Combine(Root, "examples/data.sql"));
+      Psql("-f", Path.Combine(Root, "examples/data.sql"));
    }
 
    /// <summary>
-   /// Runs a program and returns its exit code and what it printed.
+   /// Runs a program, pointed at the stand-in database, and returns its exit code and what it printed.
    /// </summary>
    static (int Code, string Output) Start(string program, params string[] args) {
-      ProcessStartInfo start = new ProcessStartInfo(program) { RedirectStandardOutput = true };
-      if (program == "psql") {
-         start.Environment["PGPASSWORD"] = "planner";
-         start.Environment["PGOPTIONS"] = "-c client_min_messages=warning";
-         foreach (string arg in new[] { "-h", "localhost", "-U", "planner", "-d", "planning", "-qAt", "-v", "ON_ERROR_STOP=1" }) {
-            start.ArgumentList.Add(arg);
-         }
-      }
-      foreach (string arg in args) {
-         start.ArgumentList.Add(arg);
-      }
+      ProcessStartInfo start = new ProcessStartInfo(program, args) { RedirectStandardOutput = true };
+      start.Environment["PGHOST"] = "localhost";
+      start.Environment["PGUSER"] = start.Environment["PGPASSWORD"] = "planner";
+      start.Environment["PGDATABASE"] = "planning";
+      start.Environment["PGOPTIONS"] = "-c client_min_messages=warning";
       using Process process = Process.Start(start);
       string output = process.StandardOutput.ReadToEnd();
       process.WaitForExit();
-      Assert.True(program != "psql" || process.ExitCode == 0, "psql failed: " + string.Join(" ", args));
       return (process.ExitCode, output);
    }
 
    static (int Code, string Output) Copy(params string[] args) =>
       Start("dotnet", new[] { Path.Combine(AppContext.BaseDirectory, "CopyFactData.dll") }.Concat(args).ToArray());
 
-   static string Sql(string sql) => Start("psql", "-c", sql).Output.Trim();
+   static string Psql(params string[] args) {
+      var (code, output) = Start("psql", new[] { "-qAt", "-v", "ON_ERROR_STOP=1" }.Concat(args).ToArray());
+      Assert.True(code == 0, "psql failed: " + string.Join(" ", args));
+      return output.Trim();
+   }
+
+   static string Sql(string sql) => Psql("-c", sql);
 
    // A shell sees the ReturnCode modulo 256.
    static int Exit(int returnCode) => returnCode & 0xFF;
