@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlTypes;
 using System.IO;
 using System.Reflection;
 using System.Text;
@@ -215,8 +216,8 @@ namespace QuavoVel {
             }
          }
          catch (Exception ex) {
-            // The transaction is only created in StageFromDataTable, so the view path has nothing
-            // to roll back.
+            // The transaction is only created in StageFromDataTable and cleared once committed, so
+            // the view path and a failing filter have nothing to roll back.
             if (transaction != null) {
                transaction.Rollback();
             }
@@ -400,6 +401,7 @@ namespace QuavoVel {
 
          if (hasFilteredValue) {
             transaction.Commit();
+            transaction = null;
             resultReturnCode = ReturnCode.SUCCESSFUL_COPY;
          }
 
@@ -424,8 +426,8 @@ namespace QuavoVel {
          commandObject.Parameters.Add("ViewName", OracleDbType.Varchar2, 1024).Direction = ParameterDirection.Output;
          commandObject.ExecuteNonQuery();
 
-         // Check if the view was created.
-         if (commandObject.Parameters[1].Value != null) {
+         // Check if the view was created. A null view name comes back as a provider null object.
+         if (commandObject.Parameters[1].Value != null && !(commandObject.Parameters[1].Value is INullable viewNameValue && viewNameValue.IsNull)) {
             // Get the input source name.
             string viewName = commandObject.Parameters[1].Value.ToString();
 

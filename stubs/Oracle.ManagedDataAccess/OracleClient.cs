@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlTypes;
 using System.Linq;
 using Npgsql;
 using NpgsqlTypes;
@@ -123,7 +124,8 @@ namespace Oracle.ManagedDataAccess.Client {
             if (CommandType == CommandType.StoredProcedure) {
                List<OracleParameter> outputs = Parameters.list.Where(p => p.Direction == ParameterDirection.Output).ToList();
                for (int i = 0; i < outputs.Count; i++) {
-                  outputs[i].Value = rows.Rows[0][i];
+                  // Varchar2 comes back as a provider type, as the Oracle client gives it, null included.
+                  outputs[i].Value = outputs[i].Type == OracleDbType.Varchar2 ? new SqlString(rows.Rows[0][i] as string) : rows.Rows[0][i];
                }
                foreach (OracleParameter cursor in outputs.Where(p => p.Type == OracleDbType.RefCursor)) {
                   rows = Load(new NpgsqlCommand("FETCH ALL FROM \"" + cursor.Value + "\"", connection.npgsqlConnection));
