@@ -125,7 +125,7 @@ namespace QuavoVel {
         }
 
         ReturnCode DoCopy() {
-            ReturnCode ReturnCode = ReturnCode.CANNOT_COPY;
+            ReturnCode returnCode = ReturnCode.CANNOT_COPY;
 
          // Get the EP password.
          ConfigurationManager configurationManager = ConfigurationManager.Instance;
@@ -202,15 +202,15 @@ namespace QuavoVel {
             if (inputSourceName == string.Empty) {
                DataTable dataTable = ExportToDataTable(dbConnection, xmlText);
                if (dataTable.Rows.Count == 0)
-                  ReturnCode = ReturnCode.NO_MATCHING_EXPORT_RECORDS;
+                  returnCode = ReturnCode.NO_MATCHING_EXPORT_RECORDS;
                else
-                  ReturnCode = StageFromDataTable(dbConnection, dataTable);
+                  returnCode = StageFromDataTable(dbConnection, dataTable);
             }
             else
-               ReturnCode = StageFromView(dbConnection, xmlText);
+               returnCode = StageFromView(dbConnection, xmlText);
 
             // Filter data if a filter path was supplied.
-            if (ReturnCode == ReturnCode.SUCCESSFUL_COPY && filterPath != string.Empty) {
+            if (returnCode == ReturnCode.SUCCESSFUL_COPY && filterPath != string.Empty) {
                string sql = System.IO.File.ReadAllText(filterPath);
                ApplyFilter(dbConnection, sql);
             }
@@ -222,7 +222,7 @@ namespace QuavoVel {
                transaction.Rollback();
             }
             System.Console.WriteLine(ex.Message);
-            ReturnCode = ReturnCode.CANNOT_COPY;
+            returnCode = ReturnCode.CANNOT_COPY;
          }
          finally { 
             // Cleanup.
@@ -235,7 +235,7 @@ namespace QuavoVel {
             dbConnection.Close(); 
          }
 
-         return ReturnCode;
+         return returnCode;
       }
 
       /// <summary>
