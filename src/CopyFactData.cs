@@ -329,7 +329,7 @@ namespace QuavoVel {
              incrTransID = Convert.ToInt64(incrTransIDObj) + 1;
          }
 
-         bool hasFilteredValue = false;
+         bool hasMatchingColumn = false;
 
          // Use a transaction to insert the data as quickly as possible.
          transaction = dbConnection.BeginTransaction(IsolationLevel.ReadCommitted);
@@ -350,7 +350,7 @@ namespace QuavoVel {
                   valueList.Append(incrTransID);
                }
                else if (dataTable.Columns.Contains(name)) {
-                  hasFilteredValue = true;
+                  hasMatchingColumn = true;
                   if (row.IsNull(name)) {
                      valueList.Append("NULL");
                   }
@@ -379,9 +379,9 @@ namespace QuavoVel {
                }
             }
 
-            // hasFilteredValue is never reset, so this can only trigger on the first row, before
+            // hasMatchingColumn is never reset, so this can only trigger on the first row, before
             // anything is inserted. The transaction is then left uncommitted.
-            if (!hasFilteredValue) {
+            if (!hasMatchingColumn) {
                resultReturnCode = ReturnCode.NO_MATCHING_MEASURES;
                break;
             }
@@ -399,7 +399,7 @@ namespace QuavoVel {
          }
 
 
-         if (hasFilteredValue) {
+         if (hasMatchingColumn) {
             transaction.Commit();
             transaction = null;
             resultReturnCode = ReturnCode.SUCCESSFUL_COPY;
